@@ -20,9 +20,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Models
     public enum TaskProgressStatus
     {
         Idle,
-        Started,
-        Completed,
-        Cancelled
+        InProgress,
+        Finished,
+        Canceled
     }
 
 

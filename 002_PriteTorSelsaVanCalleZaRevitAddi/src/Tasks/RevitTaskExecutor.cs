@@ -20,11 +20,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 public Action<object> OnExecuted { get; set; }
             }
 
-            private readonly IGlobalStore globalStore;
+            private readonly IGlobalSettings globalStore;
 
             private ConcurrentQueue<QueuedTask> queue = new();
 
-            public ExternalEventHandler(IGlobalStore globalStore)
+            public ExternalEventHandler(IGlobalSettings globalStore)
             {
                 this.globalStore = globalStore;
             }
@@ -59,7 +59,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
 
         private ExternalEventHandler externalEventHandler;
 
-        public RevitTaskExecutor(IGlobalStore globalStore)
+        public RevitTaskExecutor(IGlobalSettings globalStore)
         {
             this.externalEventHandler = new ExternalEventHandler(globalStore);
             // ExternalEvent.Create must run in a valid Revit API context, so this executor has to

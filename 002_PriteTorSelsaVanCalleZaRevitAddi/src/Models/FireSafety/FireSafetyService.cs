@@ -70,7 +70,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             {
                 allLevelDatas =
                      rootDocument
-                     .GetLinkedDocuments();
+                     .GetLinkedDocuments(true, Transform.Identity);
             }
 
             // Shared across all documents so the level service can merge levels from every linked
@@ -106,7 +106,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             // Single throws when no linked document, or more than one, has the level's
             // DocumentTitle, so documents with duplicate titles cannot be resolved here.
             var levelLinkedDocument = rootDocument
-                .GetLinkedDocuments()
+                .GetLinkedDocuments(true, Transform.Identity)
                 .Single(dInfo => dInfo.Document.Title == levelData.DocumentTitle);
 
             var levelGeometries = new LevelGeometries() { UniqueId = levelId };

@@ -13,7 +13,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
     {
         private readonly RevitTaskExecutor taskExecutor;
         private readonly FireSafetyService fireSafetyService;
-        private readonly IGlobalStore globalStore;
+        private readonly IGlobalSettings globalStore;
         private readonly IConstantsProvider constantsProvider;
 
         private bool exportToJson = false;
@@ -22,7 +22,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
         public GetLevelDataAndGeometriesTask(
             RevitTaskExecutor taskExecutor,
             FireSafetyService fireSafetyService,
-            IGlobalStore globalStore,
+            IGlobalSettings globalStore,
             IConstantsProvider constantsProvider)
         {
             this.taskExecutor = taskExecutor;

@@ -23,7 +23,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
         private readonly RevitTaskExecutor taskExecutor;
         private readonly IRevitFamilyDownloader familyDownloader;
         private readonly IConstantsProvider constantsProvider;
-        private readonly IGlobalStore globalStore;
+        private readonly IGlobalSettings globalStore;
         private readonly FileWriter fileWriter;
 
         private bool exportToJson = false;
@@ -32,7 +32,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
             RevitTaskExecutor taskExecutor,
             IRevitFamilyDownloader familyDownloader,
             IConstantsProvider constantsProvider,
-            IGlobalStore globalStore,
+            IGlobalSettings globalStore,
             FileWriter fileWriter)
         {
             METER_TO_FEET = constantsProvider.METER_TO_FEET;
