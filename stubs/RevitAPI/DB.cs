@@ -17,11 +17,11 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter { ALL_MODEL_INSTANCE_COMMENTS = -1010106 }
     public enum ParameterType { Invalid = 0, Length = 4, ElectricalApparentPower = 134 }
     public enum DisplayUnitType { DUT_MILLIMETERS = 2, DUT_VOLT_AMPERES = 84 }
-    public enum StorageType { None, Integer, Double, String, ElementId }
-    public enum CategoryType { Invalid, Model }
-    public enum ViewFamily { Invalid, FloorPlan }
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges }
+    public enum StorageType { None, Integer, Double, String }
+    public enum CategoryType { Model = 1 }
+    public enum ViewFamily { FloorPlan }
+    public enum ViewDetailLevel { Coarse }
+    public enum DisplayStyle { Wireframe = 1, HLR, ShadingWithEdges = 4 }
     public enum ViewDiscipline { Architectural = 1 }
     public enum RenderNodeAction { Proceed, Skip }
     public enum SpatialElementBoundaryLocation { Finish, Center }
@@ -376,7 +376,7 @@ namespace Autodesk.Revit.DB
             Parameters.Add(new Parameter(this, new Definition { Name = "Comments" }, new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS), StorageType.String, ""));
             Parameters.AddRange(symbol.Family.InstanceParameters.Select(p => p.CopyTo(this)));
         }
-        public override string Name { get => Symbol.Name; set => throw new InvalidOperationException("An instance takes its type's name."); }
+        public override string Name => Symbol.Name;
         public FamilySymbol Symbol { get; }
         public Element Host { get; internal set; }
         public XYZ FacingOrientation { get; internal set; }
@@ -411,7 +411,7 @@ namespace Autodesk.Revit.DB
         }
         public GroupType GroupType { get; }
         internal List<ElementId> MemberIds { get; }
-        public override string Name { get => GroupType.Name; set => GroupType.Name = value; }
+        public override string Name => GroupType.Name;
         internal override bool DependsOn(Element other) => other == GroupType;
     }
 
@@ -473,7 +473,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> elements = new();
-        public int Size => elements.Count;
         public bool Insert(Element element)
         {
             if (elements.Contains(element)) return false;

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.Architecture;
 namespace Autodesk.Revit.DB
 {
     public class ViewNode { }
-    public class LinkNode { internal LinkNode(Document document) { Document = document; } public Document Document { get; } }
+    public class LinkNode { }
     public class ElementNode
     {
         internal ElementNode(Document document, ElementId elementId) { Document = document; ElementId = elementId; }
@@ -94,7 +94,7 @@ namespace Autodesk.Revit.DB
                 if (element is RevitLinkInstance link)
                 {
                     if (plan.HiddenCategoryIds.Contains(link.Category.Id)) continue;
-                    var node = new LinkNode(link.GetLinkDocument());
+                    var node = new LinkNode();
                     if (context.OnLinkBegin(node) == RenderNodeAction.Proceed)
                         ExportDocument(plan, link.GetLinkDocument(), toRoot.Multiply(link.GetTransform()));
                     context.OnLinkEnd(node);

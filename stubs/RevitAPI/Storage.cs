@@ -6,9 +6,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class Schema
     {
         private static readonly Dictionary<Guid, Schema> schemas = new();
-        internal Schema(Guid guid, string name) { GUID = guid; SchemaName = name; }
+        internal Schema(Guid guid) { GUID = guid; }
         public Guid GUID { get; }
-        public string SchemaName { get; }
         public static Schema Lookup(Guid guid) => schemas.TryGetValue(guid, out var schema) ? schema : null;
         internal static Schema Register(Schema schema) => schemas[schema.GUID] = schema;
     }
@@ -16,12 +15,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class SchemaBuilder
     {
         private readonly Guid guid;
-        private string name;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public void SetSchemaName(string schemaName) => name = schemaName;
+        public void SetSchemaName(string schemaName) { }
         public void SetVendorId(string vendorId) { }
         public void AddMapField(string fieldName, Type keyType, Type valueType) { }
-        public Schema Finish() => Schema.Register(new Schema(guid, name));
+        public Schema Finish() => Schema.Register(new Schema(guid));
     }
 
     public class Entity

@@ -34,12 +34,12 @@ namespace Autodesk.Revit.UI
 {
     using Autodesk.Revit.ApplicationServices;
 
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Failed = -1, Succeeded = 0 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { None = 0, Yes = 2, No = 4, Close = 32 }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
+    public enum TaskDialogResult { None = 0, Yes = 6, No = 7, Close = 8 }
 
     public interface IExternalApplication
     {
@@ -55,8 +55,6 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
-        public UIControlledApplication(Application application) { ControlledApplication = application; }
-        public Application ControlledApplication { get; }
     }
 
     public class UIApplication

@@ -21,7 +21,7 @@ internal static class Program
 
         var application = new Application();
         var uiApplication = new UIApplication(application);
-        var controlledApplication = new UIControlledApplication(application);
+        var controlledApplication = new UIControlledApplication();
         var addin = new App();
         if (ExternalEvent.RunInApiContext(() => addin.OnStartup(controlledApplication)) != Result.Succeeded)
             return 1;

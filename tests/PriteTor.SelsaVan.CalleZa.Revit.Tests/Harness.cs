@@ -30,7 +30,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
         {
             var application = new Application();
             UiApp = new UIApplication(application);
-            ExternalEvent.RunInApiContext(() => app.OnStartup(new UIControlledApplication(application)));
+            ExternalEvent.RunInApiContext(() => app.OnStartup(new UIControlledApplication()));
             Dispatcher = (RevitTaskDispatcher)App.Services.GetService(typeof(RevitTaskDispatcher));
             Dispatcher.PostedToWebApp += Posted.Add;
             UiApp.OpenAndActivateDocument(Path.Combine(Sample, model));
