@@ -89,6 +89,15 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
 
             Assert.Contains("broken", await dispatcher.HandleMessageAsync("{\"task\": \"FailingTask\"}"));
             Assert.Equal(TaskProgressStatus.Canceled, recorder.Seen.Last().Single().Status);
+
+            // A function that throws on Revit's API thread fails its own caller only.
+            using var host = new Host();
+            var executor = (RevitTaskExecutor)App.Services.GetService(typeof(RevitTaskExecutor));
+            var failing = executor.Execute(_ => throw new InvalidOperationException("thrown"));
+            var next = executor.Execute(_ => 1);
+            Assert.NotNull(host.Send("DownloadFamiliesBulkTask", new { Urls = (string[])null })["error"]);
+            Assert.Equal(("thrown", 1), (failing.Exception.InnerException.Message, (int)next.Result));
+            Assert.Contains("\"Status\":3", host.Posted.Last());
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
@@ -65,7 +66,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
         public void PlaceLuminairesMakesTheNamedTypeSetsParametersRotatesAndGroups()
         {
             using var host = new Host();
-            var options = new Dictionary<string, object> { ["type"] = "Wide", ["_type_.builtin_load"] = 30, ["Mounting Offset"] = 100, ["Label"] = "L1" };
+            var options = new Dictionary<string, object> { ["type"] = "Wide", ["_type_.builtin_load"] = 30, ["Mounting Offset"] = 100, ["Label"] = "L1", ["Dimmable"] = 1, ["_type_.Lamp Count"] = 2 };
             var result = host.Result("LightComputerPlaceLuminairesTask", new
             {
                 LuminairePlacements = new[]
@@ -77,11 +78,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
 
             Assert.True((bool)result);
             var instances = host.All<FamilyInstance>().Where(i => i.Symbol.FamilyName == "Downlight").ToList();
-            Assert.Equal(new[] { "Downlight - 30 VA", "Downlight - 30 VA", "Standard" }, instances.Select(i => i.Symbol.Name).ToArray());
+            Assert.Equal(new[] { "Downlight - 30 VA - 2", "Downlight - 30 VA - 2", "Standard" }, instances.Select(i => i.Symbol.Name).ToArray());
             var first = instances[0];
             Assert.Equal("30 VA", first.Symbol.Parameters.Single(p => p.Definition.Name == "Apparent Load").AsValueString());
             Assert.Equal("100", first.Parameters.Single(p => p.Definition.Name == "Mounting Offset").AsValueString());
             Assert.Equal("L1", first.Parameters.Single(p => p.Definition.Name == "Label").AsValueString());
+            Assert.Equal("1", first.Parameters.Single(p => p.Definition.Name == "Dimmable").AsValueString());
+            Assert.Equal("2", first.Symbol.Parameters.Single(p => p.Definition.Name == "Lamp Count").AsValueString());
             var location = (LocationPoint)first.Location;
             Assert.Equal(1 * FeetPerMeter, location.Point.X, 6);
             Assert.Equal(2.6 * FeetPerMeter, location.Point.Z, 6);
@@ -115,7 +118,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             using var host = new Host();
             object Device(string hostId, string file) => new { HostId = hostId, FamilyUrl = Host.FamilyUrl(file), PositionM = new { x = 2, y = 2, z = 2.7 }, RotationAngle_R = 0.5 };
 
-            host.Result("PlaceDevicesTask", new { FireSafetyPlacements = new[] { Device("h1", "SmokeDetector.rfa"), Device("h2", "SmokeDetector.rfa") } });
+            Assert.Equal(JTokenType.Object, host.Result("PlaceDevicesTask", new { FireSafetyPlacements = new[] { Device("h1", "SmokeDetector.rfa"), Device("h2", "SmokeDetector.rfa") } }).Type);
 
             var devices = host.All<FamilyInstance>().Where(i => i.Symbol.FamilyName == "SmokeDetector").ToList();
             Assert.Equal(new[] { "IVL-FireSafety-HostId: h1", "IVL-FireSafety-HostId: h2" },
@@ -124,7 +127,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(0.5, ((LocationPoint)devices[0].Location).Rotation, 6);
             Assert.Single(host.All<Family>(), f => f.Name == "SmokeDetector");
 
-            host.Result("PlaceDevicesTask", new { FireSafetyPlacements = new[] { Device("h3", "SmokeDetector.rfa"), Device("h4", "notes.txt") } });
+            Assert.Equal(JTokenType.Null, host.Result("PlaceDevicesTask", new { FireSafetyPlacements = new[] { Device("h3", "SmokeDetector.rfa"), Device("h4", "notes.txt") } }).Type);
             Assert.Equal(2, host.All<FamilyInstance>().Count(i => i.Symbol.FamilyName == "SmokeDetector"));
         }
     }

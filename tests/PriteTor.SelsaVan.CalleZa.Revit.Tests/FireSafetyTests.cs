@@ -47,10 +47,16 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(1, (double)door["LeafOrientation"]["x"]);
             Assert.Equal(152.4, (double)door["WallThickness_MM"], 6);
             Assert.Equal(8, payload["LevelGeometries"]["Rooms"][0]["Bounds"][0].Count());
-            Assert.Single(payload["LevelGeometries"]["Doors"]);
-            Assert.Equal(6, payload["LevelGeometries"]["PlanGeometrySegments"].Count());
+            Assert.Equal(2, payload["LevelGeometries"]["Doors"].Count());
+            Assert.Equal(7, payload["LevelGeometries"]["PlanGeometrySegments"].Count());
             Assert.Equal(new[] { "c1", "c2" }, ((JObject)payload["CompartmentById"]).Properties().Select(p => p.Name).ToArray());
             Assert.Equal(elementCount, host.All<Element>().Count);
+
+            // The link's door, stored from Hall to Lobby, has its centre in Hall.
+            var linkDoor = payload["DoorsById"]["link-0000003d"];
+            Assert.Equal(("51", "52"), ((string)linkDoor["FromRoomId"], (string)linkDoor["ToRoomId"]));
+            var lobby = LoadLevel(host, "link-0000000b")["RoomsById"]["link-00000033"]["LocationPointM"];
+            Assert.Equal((1.524, 7.3152, 0.0), ((double)lobby["x"], (double)lobby["y"], (double)lobby["z"]));
         }
 
         [Fact]

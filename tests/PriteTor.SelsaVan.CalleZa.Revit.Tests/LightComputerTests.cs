@@ -16,7 +16,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             using var host = new Host();
             var result = host.Result("LightComputerGetDocumentRoomsTask", new { selectionOnly = false });
 
-            Assert.Equal(new[] { "Office", "Meeting", "Storage", "Lobby" }, result["rooms"].Select(r => (string)r["name"]).ToArray());
+            Assert.Equal(new[] { "Office", "Meeting", "Storage", "Lobby", "Hall" }, result["rooms"].Select(r => (string)r["name"]).ToArray());
             var office = Room(result, Office);
             Assert.Equal(14.5 * 14.5 * 0.3048 * 0.3048, (double)office["areaM2"], 6);
             Assert.Equal(4 * 14.5 * 0.3048, (double)office["perimeterM"], 6);
@@ -33,7 +33,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
         }
 
         [Fact]
-        public void GetAnswersOnlyTheSelectedRoomsWhenThereIsASelection()
+        public void GetAnswersOnlyTheSelectedRoomsWhenSelectionOnlyIsSet()
         {
             using var host = new Host();
             host.UiApp.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { new ElementId(22) });
@@ -41,6 +41,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             var result = host.Result("LightComputerGetDocumentRoomsTask", new { selectionOnly = true });
 
             Assert.Equal(Meeting, (string)result["rooms"].Single()["id"]);
+            Assert.Equal(5, host.Result("LightComputerGetDocumentRoomsTask", new { selectionOnly = false })["rooms"].Count());
         }
 
         [Fact]
@@ -76,6 +77,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(500, (double)result["rooms"][1]["targetIlluminanceLux"]);
             var rooms = host.Result("LightComputerGetDocumentRoomsTask", new { selectionOnly = false });
             Assert.Equal(200, (double)Room(rooms, Meeting)["targetIlluminanceLux"]);
+
+            // A link placed twice gives its rooms twice under one unique id.
+            File.WriteAllText(Path.Combine(Host.Sample, "twice.json"), "{\"links\": [{\"path\": \"link.json\", \"translation\": [0, 0, 0]}, {\"path\": \"link.json\", \"translation\": [50, 0, 0]}]}");
+            using var twice = new Host("twice.json");
+            Assert.Equal(Lobby, (string)twice.Result("LightComputerResetDocumentRoomsTask", new { roomIds = new[] { Lobby } })["rooms"].Single()["id"]);
         }
 
         [Fact]

@@ -51,8 +51,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
         /// <returns>The processed data.</returns>
         public async Task<object> ExecuteAsync(object data)
         {
-            // Any other payload type arrives here as null, and the SelectionOnly flag is then
-            // never read.
+            // Any other payload type arrives here as null, and every room is then answered.
             return await ExecuteAsync(data as LightComputerGetDocumentRoomsTaskData);
         }
 
@@ -75,8 +74,8 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                     // empty list and not null.
                     var response = new LightComputerGetDocumentRoomsTaskResponse();
 
-                    // Get the rooms, passing along the current selection.
-                    var selectedElements = uiDocument.Selection.GetElementIds();
+                    // Get the rooms, filtered by the current selection only when SelectionOnly is set.
+                    var selectedElements = data?.SelectionOnly == true ? uiDocument.Selection.GetElementIds() : null;
                     // The repository call is blocked on with Result, because the delegate must
                     // finish synchronously inside the Revit API context.
                     response.Rooms = repository.GetAllAsync(document, true, selectedElements)

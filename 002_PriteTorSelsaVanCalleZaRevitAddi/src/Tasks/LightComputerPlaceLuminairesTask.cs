@@ -365,13 +365,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
 
             if (parameter.StorageType == StorageType.Integer)
             {
-                // For integer parameters only bool and int values are applied; values of any other
-                // runtime type are skipped without an error.
+                // For integer parameters only bool and whole-number values (JSON gives them as
+                // long) are applied; values of any other runtime type are skipped without an error.
                 if (value is bool)
                 {
                     parameter.Set((bool)value ? 1 : 0);
                 }
-                else if (value is int)
+                else if (value is int || value is long)
                 {
                     parameter.Set(Convert.ToInt32(value));
                 }

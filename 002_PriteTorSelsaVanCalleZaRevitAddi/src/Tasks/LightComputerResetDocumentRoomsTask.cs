@@ -92,10 +92,10 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                         transaction.Commit();
                     }
 
-                    // ToDictionary throws if two rooms share an id, and that exception is handled
-                    // like any other failure.
+                    // A link placed twice gives its rooms once per instance under one id; the
+                    // first of them is kept.
                     var allRoomsById = repository.GetAllAsync(document, true, new List<ElementId>()).Result
-                        .ToDictionary(x => x.Id);
+                        .GroupBy(x => x.Id).ToDictionary(x => x.Key, x => x.First());
 
                     // The output keeps the request's order, and any id not found in the model
                     // gives a null entry at its place.

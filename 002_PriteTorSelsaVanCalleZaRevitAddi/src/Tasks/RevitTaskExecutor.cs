@@ -18,6 +18,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
             {
                 public Func<UIApplication, object> Func { get; set; }
                 public Action<object> OnExecuted { get; set; }
+                public Action<Exception> OnFailed { get; set; }
             }
 
             private readonly IGlobalSettings globalStore;
@@ -29,9 +30,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 this.globalStore = globalStore;
             }
 
-            public void Enqueue(Func<UIApplication, object> func, Action<object> onExecuted)
+            public void Enqueue(Func<UIApplication, object> func, Action<object> onExecuted, Action<Exception> onFailed)
             {
-                queue.Enqueue(new QueuedTask { Func = func, OnExecuted = onExecuted });
+                queue.Enqueue(new QueuedTask { Func = func, OnExecuted = onExecuted, OnFailed = onFailed });
             }
 
             /// <summary>
@@ -44,9 +45,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 {
                     if (queue.TryDequeue(out var task))
                     {
-                        // If a queued func throws, OnExecuted is never reached and the loop ends,
-                        // so that caller's task never completes.
-                        var result = task.Func.Invoke(app);
+                        // If a queued func throws, the exception goes to that caller's task and the
+                        // loop goes on with the other queued items.
+                        object result;
+                        try { result = task.Func.Invoke(app); }
+                        catch (Exception e) { task.OnFailed.Invoke(e); continue; }
                         task.OnExecuted.Invoke(result);
                     }
                 }
@@ -72,7 +75,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
             var tcs = new TaskCompletionSource<object>();
             // The returned task completes only when Revit later runs the handler, not during this
             // call.
-            externalEventHandler.Enqueue(func, result => tcs.SetResult(result));
+            externalEventHandler.Enqueue(func, result => tcs.SetResult(result), e => tcs.SetException(e));
             externalEvent.Raise();
             return tcs.Task;
         }

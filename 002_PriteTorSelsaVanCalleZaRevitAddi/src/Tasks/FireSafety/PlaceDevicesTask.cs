@@ -47,8 +47,8 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
         public Type InputType => typeof(PlaceDevicesTaskData);
 
         /// <summary>
-        /// OutputType says bool, but ExecuteAsync always returns an empty
-        /// PlaceDevicesTaskResponseData, whether it succeeded or failed.
+        /// OutputType says bool, but ExecuteAsync returns an empty PlaceDevicesTaskResponseData
+        /// when the placement succeeded and null when it failed.
         /// </summary>
         public Type OutputType => typeof(bool);
 
@@ -152,10 +152,10 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
                 return true;
             };
 
-            // The outcome is read but not used; failures surface only through the error dialog.
+            // A failed placement answers null, after its error dialog.
             var result = await taskExecutor.Execute(func) as bool?;
 
-            return new PlaceDevicesTaskResponseData();
+            return result == true ? new PlaceDevicesTaskResponseData() : null;
         }
 
         private void PromptExportToJson(object data, string nameOfData)

@@ -61,9 +61,8 @@ internal class DoorExporter2D
                 door.FromRoomId ??= GetFromRoomId(doorInstance, phases);
                 door.ToRoomId ??= GetToRoomId(doorInstance, phases);
                 
-                // The ids are resolved in the document passed in, not in the link where the door
-                // was found.
-                ActualizeDoorRoomIds(door, doorInstance, document);
+                // The ids are resolved in the link where the door was found.
+                ActualizeDoorRoomIds(door, doorInstance, doc);
 
                 ValidateAndUpdateDoorLeafOrientation(door, doorInstance);
                 break;

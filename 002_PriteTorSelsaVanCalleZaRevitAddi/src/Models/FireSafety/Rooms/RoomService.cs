@@ -176,16 +176,15 @@ internal class RoomService
             PerimeterM = Math.Round(spatialElement.Perimeter * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
             HeightM = Math.Round(GetRoomHeight(spatialElement) * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
         };
-        var spatialElementLocationPoint = spatialElement.Location as LocationPoint;
-        // Only the absolute height is moved into root coordinates; LocationPointM below stays in
-        // the room's own document coordinates.
-        room.AbsoluteHeightMeters = Math.Round(transformToRoot.OfPoint(spatialElementLocationPoint!.Point).Z * FEET_TO_METER, COORDS_ROUNDING_DIGITS);
+        // The location point is moved into root coordinates, as the outline is.
+        var spatialElementLocationPoint = transformToRoot.OfPoint((spatialElement.Location as LocationPoint)!.Point);
+        room.AbsoluteHeightMeters = Math.Round(spatialElementLocationPoint.Z * FEET_TO_METER, COORDS_ROUNDING_DIGITS);
 
         room.LocationPointM = new Models.XYZ
         {
-            X = Math.Round(spatialElementLocationPoint.Point.X * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
-            Y = Math.Round(spatialElementLocationPoint.Point.Y * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
-            Z = Math.Round(spatialElementLocationPoint.Point.Z * FEET_TO_METER, COORDS_ROUNDING_DIGITS)
+            X = Math.Round(spatialElementLocationPoint.X * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
+            Y = Math.Round(spatialElementLocationPoint.Y * FEET_TO_METER, COORDS_ROUNDING_DIGITS),
+            Z = Math.Round(spatialElementLocationPoint.Z * FEET_TO_METER, COORDS_ROUNDING_DIGITS)
         };
         // Number can throw for some spatial elements, and one failure must not stop the level.
         try
