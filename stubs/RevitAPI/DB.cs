@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
     public enum CategoryType { Model = 1 }
     public enum ViewFamily { FloorPlan }
     public enum ViewDetailLevel { Coarse }
-    public enum DisplayStyle { Wireframe = 1, HLR, ShadingWithEdges = 4 }
+    public enum DisplayStyle { ShadingWithEdges = 4 }
     public enum ViewDiscipline { Architectural = 1 }
     public enum RenderNodeAction { Proceed, Skip }
     public enum SpatialElementBoundaryLocation { Finish, Center }
@@ -217,7 +217,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameter) => Parameters.FirstOrDefault(p => p.Id.IntegerValue == (int)parameter);
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
 
-        public Entity GetEntity(Schema schema) => entities.TryGetValue(schema.GUID, out var entity) ? entity : new Entity();
+        public Entity GetEntity(Schema schema) => entities.TryGetValue(schema.GUID, out var entity) ? entity.Copy() : new Entity();
         public void SetEntity(Entity entity)
         {
             var had = entities.TryGetValue(entity.SchemaGuid, out var old);
@@ -386,13 +386,8 @@ namespace Autodesk.Revit.DB
         public Room get_FromRoom(Phase phase) => FromRoom;
         public Room get_ToRoom(Phase phase) => ToRoom;
 
-        /// <summary>A box given in the model file, else a one-foot cube about the location point.</summary>
-        public override BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            if (Box != null) return Box;
-            var p = ((LocationPoint)Location).Point;
-            return new BoundingBoxXYZ { Min = p - new XYZ(0.5, 0.5, 0.5), Max = p + new XYZ(0.5, 0.5, 0.5) };
-        }
+        /// <summary>The box given in the model file, or null.</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View view) => Box;
 
         internal override bool DependsOn(Element other) => other == Symbol;
     }
@@ -404,13 +399,8 @@ namespace Autodesk.Revit.DB
 
     public class Group : Element
     {
-        internal Group(GroupType type, ICollection<ElementId> members) : base(type.Document, type.Name)
-        {
-            GroupType = type;
-            MemberIds = members.ToList();
-        }
+        internal Group(GroupType type) : base(type.Document, type.Name) { GroupType = type; }
         public GroupType GroupType { get; }
-        internal List<ElementId> MemberIds { get; }
         public override string Name => GroupType.Name;
         internal override bool DependsOn(Element other) => other == GroupType;
     }
@@ -443,7 +433,7 @@ namespace Autodesk.Revit.DB
         internal ElementId TypeId;
         internal View(Document document, string name) : base(document, name) { }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
-        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+        public DisplayStyle DisplayStyle { get; set; }
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
         public int SunlightIntensity { get; set; }
         public void SetCategoryHidden(ElementId categoryId, bool hide)
@@ -740,7 +730,7 @@ namespace Autodesk.Revit.Creation
         public Group NewGroup(ICollection<ElementId> elementIds)
         {
             var type = document.Add(new GroupType(document, "Group " + document.NextFreeNumber()));
-            return document.Add(new Group(type, elementIds));
+            return document.Add(new Group(type));
         }
     }
 }

@@ -39,31 +39,15 @@ namespace Autodesk.Revit.DB
         bool IsCanceled();
         RenderNodeAction OnViewBegin(ViewNode node);
         void OnViewEnd(ElementId elementId);
-        RenderNodeAction OnElementBegin(ElementId elementId);
-        void OnElementEnd(ElementId elementId);
-        RenderNodeAction OnInstanceBegin(InstanceNode node);
-        void OnInstanceEnd(InstanceNode node);
         RenderNodeAction OnLinkBegin(LinkNode node);
         void OnLinkEnd(LinkNode node);
-        RenderNodeAction OnFaceBegin(FaceNode node);
-        void OnFaceEnd(FaceNode node);
-        void OnRPC(RPCNode node);
-        void OnLight(LightNode node);
-        void OnMaterial(MaterialNode node);
-        void OnPolymesh(PolymeshTopology node);
     }
 
     public interface IExportContext2D : IExportContext
     {
         RenderNodeAction OnElementBegin2D(ElementNode node);
         void OnElementEnd2D(ElementNode node);
-        RenderNodeAction OnFaceEdge2D(FaceEdgeNode node);
-        RenderNodeAction OnFaceSilhouette2D(FaceSilhouetteNode node);
-        RenderNodeAction OnCurve(CurveNode node);
-        RenderNodeAction OnPolyline(PolylineNode node);
         void OnPolylineSegments(PolylineSegments segments);
-        void OnLineSegment(LineSegment segment);
-        void OnText(TextNode node);
     }
 
     public class CustomExporter
@@ -93,7 +77,6 @@ namespace Autodesk.Revit.DB
                 if (context.IsCanceled()) return;
                 if (element is RevitLinkInstance link)
                 {
-                    if (plan.HiddenCategoryIds.Contains(link.Category.Id)) continue;
                     var node = new LinkNode();
                     if (context.OnLinkBegin(node) == RenderNodeAction.Proceed)
                         ExportDocument(plan, link.GetLinkDocument(), toRoot.Multiply(link.GetTransform()));
@@ -107,17 +90,14 @@ namespace Autodesk.Revit.DB
                 if (plan.CutPlaneElevation < min.Z || plan.CutPlaneElevation > max.Z) continue;
 
                 var elementNode = new ElementNode(current, element.Id);
-                var action = context.OnElementBegin2D(elementNode);
-                // In a non-wireframe view the element's geometry comes between begin and end
-                // whatever OnElementBegin2D answered; in wireframe, Skip suppresses it.
-                if (action == RenderNodeAction.Proceed || plan.DisplayStyle != DisplayStyle.Wireframe)
+                // In a shaded view (the add-in's plan is one) the element's geometry comes between
+                // begin and end whatever OnElementBegin2D answered.
+                context.OnElementBegin2D(elementNode);
+                var z = plan.CutPlaneElevation;
+                context.OnPolylineSegments(new PolylineSegments(new List<XYZ>
                 {
-                    var z = plan.CutPlaneElevation;
-                    context.OnPolylineSegments(new PolylineSegments(new List<XYZ>
-                    {
-                        new XYZ(min.X, min.Y, z), new XYZ(max.X, min.Y, z), new XYZ(max.X, max.Y, z), new XYZ(min.X, max.Y, z), new XYZ(min.X, min.Y, z),
-                    }));
-                }
+                    new XYZ(min.X, min.Y, z), new XYZ(max.X, min.Y, z), new XYZ(max.X, max.Y, z), new XYZ(min.X, max.Y, z), new XYZ(min.X, min.Y, z),
+                }));
                 context.OnElementEnd2D(elementNode);
             }
         }

@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
                     HandOrientation = Point(door["hand"], 0),
                     FromRoomId = Id(door["from"]),
                     ToRoomId = Id(door["to"]),
-                    Box = new BoundingBoxXYZ { Min = Point(door["min"], 0), Max = Point(door["max"], 0) },
+                    Box = door["min"] == null ? null : new BoundingBoxXYZ { Min = Point(door["min"], 0), Max = Point(door["max"], 0) },
                 }, door);
             }
             foreach (var link in Items(json, "links"))

@@ -77,30 +77,17 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
-        /// <summary>Stand-in record of the last ShowElements and PostRequestForElementTypePlacement calls.</summary>
-        public List<Element> ShownElements { get; private set; } = new();
-        public ElementType PostedPlacementType { get; private set; }
+        public void ShowElements(ElementSet elements) =>
+            Console.WriteLine("[show] " + string.Join(", ", elements.Select(e => $"{e.UniqueId} '{e.Name}'")));
 
-        public void ShowElements(ElementSet elements)
-        {
-            ShownElements = elements.ToList();
-            Console.WriteLine("[show] " + string.Join(", ", ShownElements.Select(e => $"{e.UniqueId} '{e.Name}'")));
-        }
-
-        public void PostRequestForElementTypePlacement(ElementType elementType)
-        {
-            PostedPlacementType = elementType;
+        public void PostRequestForElementTypePlacement(ElementType elementType) =>
             Console.WriteLine($"[place] {(elementType as FamilySymbol)?.FamilyName} : {elementType.Name}");
-        }
 
         public static IFamilyLoadOptions GetRevitUIFamilyLoadOptions() => new FamilyLoadOptions();
     }
 
     public class TaskDialog
     {
-        /// <summary>Stand-in record of every dialog shown, as "title: content".</summary>
-        public static List<string> Shown { get; } = new();
-
         private readonly string title;
         public TaskDialog(string title) { this.title = title; }
         public string MainContent { get; set; }
@@ -109,7 +96,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Prints the dialog and answers with its first button.</summary>
         public TaskDialogResult Show()
         {
-            Shown.Add($"{title}: {MainContent}");
             Console.WriteLine($"[dialog] {title}: {MainContent}");
             var first = Enum.GetValues(typeof(TaskDialogCommonButtons)).Cast<TaskDialogCommonButtons>()
                 .First(b => b != TaskDialogCommonButtons.None && CommonButtons.HasFlag(b));

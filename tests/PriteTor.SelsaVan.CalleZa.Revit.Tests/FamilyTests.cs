@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,8 +24,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.True((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = Host.FamilyUrl("Downlight.rfa") }));
             Assert.True((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = Host.FamilyUrl("Downlight.rfa") }));
 
-            var posted = (FamilySymbol)host.UiApp.ActiveUIDocument.PostedPlacementType;
-            Assert.Equal("Downlight : Standard", posted.FamilyName + " : " + posted.Name);
+            Assert.Equal("Downlight : Standard", host.Printed("place").Last());
             Assert.Single(host.All<Family>(), f => f.Name == "Downlight");
         }
 
@@ -41,10 +39,10 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
                 System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, Path.Combine(Host.Sample, "families", "SmokeDetector.rfa"), "Packed.rfa");
 
             Assert.True((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = new Uri(zip).AbsoluteUri }));
-            Assert.Equal("Packed", ((FamilySymbol)host.UiApp.ActiveUIDocument.PostedPlacementType).FamilyName);
+            Assert.Equal("Packed : Standard", host.Printed("place").Single());
 
             Assert.False((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = Host.FamilyUrl("notes.txt") }));
-            Assert.Contains("unkown file format", TaskDialog.Shown.Last());
+            Assert.Contains("unkown file format", host.Printed("dialog").Last());
         }
 
         [Fact]
@@ -54,12 +52,14 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             host.Result("DownloadFamiliesBulkTask", new { Urls = new[] { Host.FamilyUrl("SmokeDetector.rfa"), Host.FamilyUrl("notes.txt") } });
 
             Assert.Single(host.All<Family>(), f => f.Name == "SmokeDetector");
-            Assert.Equal("CalleZa: Sucessfully imported 1 families.", TaskDialog.Shown[0]);
-            Assert.StartsWith("CalleZa: 1 imports failed", TaskDialog.Shown[1]);
+            Assert.Equal("CalleZa: Sucessfully imported 1 families.", host.Printed("dialog")[0]);
+            Assert.StartsWith("CalleZa: 1 imports failed", host.Printed("dialog")[1]);
 
+            // Every URL fails: rolled back, and no success dialog.
+            var families = host.All<Family>().Count;
             host.Result("DownloadFamiliesBulkTask", new { Urls = new[] { Host.FamilyUrl("Missing.rfa"), Host.FamilyUrl("notes.txt") } });
-            Assert.DoesNotContain(host.All<Family>(), f => f.Name == "Missing");
-            Assert.StartsWith("CalleZa: 2 imports failed", TaskDialog.Shown.Last());
+            Assert.Equal(families, host.All<Family>().Count);
+            Assert.StartsWith("CalleZa: 2 imports failed", host.Printed("dialog").Skip(2).Single());
         }
 
         [Fact]

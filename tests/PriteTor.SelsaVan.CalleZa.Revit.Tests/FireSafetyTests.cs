@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety;
@@ -64,15 +63,19 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
         {
             var folder = Path.Combine(Host.Constants.AppExportDirectoryPath, DateTime.Now.ToString("yyyy-MM-dd"));
             var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+            List<string> dialogs;
             using (Host.Setting("prompt_export_data_to_json", "true"))
             using (Host.Setting("prompt_export_data_to_svg", "true"))
             using (var host = new Host())
+            {
                 LoadLevel(host, Level0);
+                dialogs = host.Printed("dialog");
+            }
 
             var written = Directory.GetFiles(folder).Except(before).ToList();
             try
             {
-                Assert.Equal(2, TaskDialog.Shown.Count(d => d.StartsWith("DEBUG: Export leveldata")));
+                Assert.Equal(2, dialogs.Count(d => d.StartsWith("DEBUG: Export leveldata")));
                 var json = JObject.Parse(File.ReadAllText(written.Single(f => f.EndsWith(".json"))));
                 Assert.Equal(Level0, (string)json["LevelGeometries"]["UniqueId"]);
                 var svg = File.ReadAllText(written.Single(f => f.EndsWith("Level 0.svg")));
@@ -99,7 +102,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(new[] { "OST_Doors", "OST_Walls" }, infos.Where(c => (bool)c["Selected"]).Select(c => (string)c["Id"]).ToArray());
 
             Assert.Equal(JTokenType.Null, Selected("OST_Walls", "NoCategory").Type);
-            Assert.Contains("Failed to parse NoCategory", TaskDialog.Shown.Last());
+            Assert.Contains("Failed to parse NoCategory", host.Printed("dialog").Last());
             Assert.Equal(2, Selected()["payload"]["PlanviewCategoryInfos"].Count(c => (bool)c["Selected"]));
         }
 
@@ -113,7 +116,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(new[] { "c1" }, ((JObject)result["payload"]["CompartmentById"]).Properties().Select(p => p.Name).ToArray());
 
             Assert.Equal(JTokenType.Null, host.Result("RemoveCompartmentTask", new { CompartmentSm = new { Id = "c3", LevelUniqueId = Level1 } }).Type);
-            Assert.Contains("does not match active LevelUniqueId", TaskDialog.Shown.Last());
+            Assert.Contains("does not match active LevelUniqueId", host.Printed("dialog").Last());
             Assert.Single(LoadLevel(host, Level1)["CompartmentById"]);
         }
 
@@ -143,7 +146,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             };
             var state = new FireSafetyState { RoomsById = { ["r"] = new Room { Name = "R & D" } } };
 
-            var svg = new FireSafetySvgBuilder().GetLevelGeometrySvg(geometries, state);
+            var builder = new FireSafetySvgBuilder();
+            builder.GetLevelGeometrySvg(geometries, state);
+            var svg = builder.GetLevelGeometrySvg(geometries, state);
 
             var lines = svg.Split('\n').Where(l => l.StartsWith("<polyline")).ToList();
             Assert.Equal(3, lines.Count);

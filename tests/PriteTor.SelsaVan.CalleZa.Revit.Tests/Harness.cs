@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System.Text.RegularExpressions;
 using PriteTor.SelsaVan.CalleZa.Revit.Addin;
 using PriteTor.SelsaVan.CalleZa.Revit.Addin.Models;
 using PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks;
@@ -15,27 +16,34 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
 {
     /// <summary>
     /// Does what the stand-in host does: starts the add-in as Revit does, opens a sample model and
-    /// sends web-app messages through the add-in's dispatcher, running raised external events.
+    /// sends web-app messages through the add-in's dispatcher, running raised external events. What
+    /// the stand-in prints is kept for the test.
     /// </summary>
     internal sealed class Host : IDisposable
     {
         public static readonly string Sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
         public static readonly ConstantsProvider Constants = new();
         private readonly App app = new();
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter printed = new();
         public readonly UIApplication UiApp;
         public readonly RevitTaskDispatcher Dispatcher;
         public readonly List<string> Posted = new();
 
         public Host(string model = "sample.json")
         {
+            Console.SetOut(printed);
             var application = new Application();
             UiApp = new UIApplication(application);
             ExternalEvent.RunInApiContext(() => app.OnStartup(new UIControlledApplication()));
             Dispatcher = (RevitTaskDispatcher)App.Services.GetService(typeof(RevitTaskDispatcher));
             Dispatcher.PostedToWebApp += Posted.Add;
             UiApp.OpenAndActivateDocument(Path.Combine(Sample, model));
-            TaskDialog.Shown.Clear();
         }
+
+        /// <summary>Each "[tag] ..." printed so far (with its further lines), without the tag.</summary>
+        public List<string> Printed(string tag) => Regex.Split(printed.ToString(), @"\r?\n(?=\[\w+\] )")
+            .Where(entry => entry.StartsWith($"[{tag}] ")).Select(entry => entry.Substring(tag.Length + 3).TrimEnd()).ToList();
 
         public Document Doc => UiApp.ActiveUIDocument.Document;
 
@@ -65,7 +73,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
 
         public static IDisposable NoSetting(string key) => Setting(key, "");
 
-        public void Dispose() => ExternalEvent.RunInApiContext(() => app.OnShutdown(null));
+        public void Dispose()
+        {
+            ExternalEvent.RunInApiContext(() => app.OnShutdown(null));
+            Console.SetOut(console);
+        }
 
         private sealed class Cleanup(Action action) : IDisposable
         {

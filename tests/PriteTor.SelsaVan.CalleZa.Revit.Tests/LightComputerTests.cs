@@ -90,7 +90,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             using var host = new Host();
             host.Result("LichtComputerHighlightRoomsTask", new { roomIds = new[] { Lobby, Office, "unknown" } });
 
-            Assert.Equal(new[] { Office, Lobby }, host.UiApp.ActiveUIDocument.ShownElements.Select(e => e.UniqueId).ToArray());
+            Assert.Equal($"{Office} 'Office', {Lobby} 'Lobby'", host.Printed("show").Single());
         }
     }
 }
