@@ -96,7 +96,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             var failing = executor.Execute(_ => throw new InvalidOperationException("thrown"));
             var next = executor.Execute(_ => 1);
             Assert.NotNull(host.Send("DownloadFamiliesBulkTask", new { Urls = (string[])null })["error"]);
-            Assert.Equal(("thrown", 1), (failing.Exception.InnerException.Message, (int)next.Result));
+            Assert.Equal(("thrown", 1), (failing.Exception.InnerException.Message, (int)await next));
             Assert.Contains("\"Status\":3", host.Posted.Last());
         }
 
