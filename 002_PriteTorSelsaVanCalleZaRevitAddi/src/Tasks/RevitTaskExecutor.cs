@@ -48,8 +48,15 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                         // If a queued func throws, the exception goes to that caller's task and the
                         // loop goes on with the other queued items.
                         object result;
-                        try { result = task.Func.Invoke(app); }
-                        catch (Exception e) { task.OnFailed.Invoke(e); continue; }
+                        try
+                        {
+                            result = task.Func.Invoke(app);
+                        }
+                        catch (Exception e)
+                        {
+                            task.OnFailed.Invoke(e);
+                            continue;
+                        }
                         task.OnExecuted.Invoke(result);
                     }
                 }
