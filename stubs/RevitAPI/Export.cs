@@ -90,14 +90,16 @@ namespace Autodesk.Revit.DB
                 if (plan.CutPlaneElevation < min.Z || plan.CutPlaneElevation > max.Z) continue;
 
                 var elementNode = new ElementNode(current, element.Id);
-                // In a shaded view (the add-in's plan is one) the element's geometry comes between
-                // begin and end whatever OnElementBegin2D answered.
-                context.OnElementBegin2D(elementNode);
-                var z = plan.CutPlaneElevation;
-                context.OnPolylineSegments(new PolylineSegments(new List<XYZ>
+                // As Revit documents RenderNodeAction: on Skip the element's geometry is not output,
+                // and its end notification still comes.
+                if (context.OnElementBegin2D(elementNode) != RenderNodeAction.Skip)
                 {
-                    new XYZ(min.X, min.Y, z), new XYZ(max.X, min.Y, z), new XYZ(max.X, max.Y, z), new XYZ(min.X, max.Y, z), new XYZ(min.X, min.Y, z),
-                }));
+                    var z = plan.CutPlaneElevation;
+                    context.OnPolylineSegments(new PolylineSegments(new List<XYZ>
+                    {
+                        new XYZ(min.X, min.Y, z), new XYZ(max.X, min.Y, z), new XYZ(max.X, max.Y, z), new XYZ(min.X, max.Y, z), new XYZ(min.X, min.Y, z),
+                    }));
+                }
                 context.OnElementEnd2D(elementNode);
             }
         }

@@ -94,9 +94,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Doors
             // reach a door's geometry.
             element2DIsDoor = IsDoor(element);
 
-            // Non-door elements return Skip and push nothing, which keeps the door and geometry
-            // stacks paired.
-            if (!element2DIsDoor) return RenderNodeAction.Skip;
+            // Non-door elements push nothing, which keeps the door and geometry stacks paired; they
+            // proceed so that their polylines reach the plan line work.
+            if (!element2DIsDoor) return RenderNodeAction.Proceed;
 
             // IsDoor has already checked the type, so this cast cannot yield null here.
             var doorFamilyInstance = element as FamilyInstance;
@@ -151,14 +151,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Doors
 
             doorGeometryStack.Push(doorGeometry);
 
-            // Skip is returned even for doors.
-            return RenderNodeAction.Skip;
+            // Proceed, so that the door's polylines reach its geometry.
+            return RenderNodeAction.Proceed;
         }
 
         public void OnElementEnd2D(ElementNode node)
         {
-            // Guards against an end call that has no pushed door, such as a skipped non-door
-            // element.
+            // Guards against an end call that has no pushed door, such as a non-door element.
             if (doorGeometryStack.Count == 0) return;
 
             var geometry = doorGeometryStack.Pop();
