@@ -54,7 +54,8 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Doors
 
         public RenderNodeAction OnViewBegin(ViewNode node)
         {
-            return RenderNodeAction.Skip;
+            // The view proceeds, or no element callback would run.
+            return RenderNodeAction.Proceed;
         }
 
         public void OnViewEnd(ElementId elementId)
@@ -84,14 +85,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Doors
             var builtinCat = element.Category.BuiltInCategory;
             if (!categories.Contains(builtinCat))
                 return RenderNodeAction.Skip;
+            // Counted here, as the end call comes for skipped elements too.
+            IteratedCount++;
             return RenderNodeAction.Proceed;
         }
 
         public void OnElementEnd2D(ElementNode node)
         {
-            // This runs only for elements whose begin call returned Proceed, so skipped categories
-            // are never counted.
-            IteratedCount++;
         }
 
         public RenderNodeAction OnFaceBegin(FaceNode node)
