@@ -144,7 +144,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
                 Rooms = { new RoomGeometry { UniqueId = "r", Bounds = { new() { 0, 0, 1, 0, 1, 1 }, new() { 0, 0, 2, 0 } } } },
                 PlanGeometrySegments = { new() { 5, 5 }, new() { 0, 0, 1 } },
             };
-            var state = new FireSafetyState { RoomsById = { ["r"] = new Room { Name = "R & D" } } };
+            var state = new FireSafetyState { RoomsById = { ["r"] = new Room { Name = "R & \"D\" <1>" } } };
 
             var builder = new FireSafetySvgBuilder();
             builder.GetLevelGeometrySvg(geometries, state);
@@ -155,7 +155,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Contains("points=\"0,0 36,0 36,36 0,0\"", lines[0]);
             Assert.Contains("points=\"0,0 72,0\"", lines[1]);
             Assert.Contains("points=\"0,0 36,36\"", lines[2]);
-            Assert.Contains("generated_by=\"R &amp; D\"", lines[0]);
+            Assert.Contains("generated_by=\"R &amp; &quot;D&quot; &lt;1&gt;\" ElementId", lines[0]);
             Assert.Equal(1, svg.Split('\n').Count(l => l.StartsWith("<svg")));
         }
 

@@ -165,8 +165,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
 
             var formatedValues = this.FormatValuesToString(stroke, strokeWidth, generatedBy, elementId);
 
-            // Only ampersands are escaped; the other values are inserted into attributes as they
-            // are.
+            // The formatted strings are XML-escaped; fill is inserted into its attribute as it is.
             fill = fill ?? "none";
             this.nodes.Add(
                        ($"<polyline points=\"{pointsString}\" " +
@@ -201,9 +200,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
                     double roundedDoubleValue = Math.Round(doubleValue, valueDecimalsCount);
                     values[i] = roundedDoubleValue;
                 }
-                else if (values[i] is string stringValue && stringValue.Contains("&"))
+                else if (values[i] is string stringValue)
                 {
-                    values[i] = stringValue.Replace("&", "&amp;");
+                    values[i] = System.Security.SecurityElement.Escape(stringValue);
                 }
 
                 // The en-US culture keeps '.' as the decimal separator whatever the machine's
