@@ -395,6 +395,18 @@ namespace Autodesk.Revit.DB
     public class GroupType : ElementType
     {
         internal GroupType(Document document, string name) : base(document, name) { }
+
+        /// <summary>As in Revit, a name that another group type of the document has is refused.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document.Elements.OfType<GroupType>().Any(t => t != this && t.Name == value))
+                    throw new ArgumentException($"The name '{value}' is already in use.");
+                base.Name = value;
+            }
+        }
     }
 
     public class Group : Element

@@ -91,6 +91,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
             Assert.Equal(Math.PI / 2, location.Rotation, 6);
             Assert.Equal(-1, first.FacingOrientation.X, 6);
             Assert.Equal(new[] { "IVL_Office_count-2", "IVL_no-room-found_count-1" }, host.All<Group>().Select(g => g.GroupType.Name).ToArray());
+
+            // The same room and count again, with other type options: a group name of its own, and a type
+            // made from the symbol with none of the earlier options.
+            var again = Placement("sample-00000015", new Dictionary<string, object> { ["_type_.builtin_load"] = 40 }, new { x = 1, y = 3, z = 2.6 }, new { x = 3, y = 3, z = 2.6 });
+            Assert.True((bool)host.Result("LightComputerPlaceLuminairesTask", new { LuminairePlacements = new[] { again } }));
+            Assert.Equal("IVL_Office_count-2 (1)", host.All<Group>().Last().GroupType.Name);
+            Assert.Equal("1", host.All<FamilySymbol>().Single(s => s.Name == "Downlight - 40 VA").Parameters.Single(p => p.Definition.Name == "Lamp Count").AsValueString());
         }
 
         [Fact]

@@ -29,8 +29,8 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
         /// </summary>
         private const string LUMINAIRE_PARAMETER_FOR_TYPE_PREFIX = "_type_.";
         /// <summary>
-        /// The temporary type name is the prefix plus the family name, so each family gets one temp
-        /// type that is reused across calls.
+        /// The temporary type name is the prefix plus the family name, so each family has one temp
+        /// type, made anew from the chosen symbol for each placement.
         /// </summary>
         private const string TEMP_DUPLICATE_PREFIX = "ivl temp - ";
 
@@ -145,13 +145,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                                 {
                                     var tempTypeName = TEMP_DUPLICATE_PREFIX + luminaireFamily.Name;
                                     var tempFamilySymbol = this.GetFamilySymbolForName(luminaireFamily, tempTypeName) as FamilySymbol;
-                                    if (tempFamilySymbol is null)
+                                    if (tempFamilySymbol is not null)
                                     {
-                                        // Later placements reuse this temp type and overwrite its
-                                        // values, so its contents only matter until the named copy
-                                        // is made.
-                                        tempFamilySymbol = familySymbol.Duplicate(tempTypeName) as FamilySymbol;
+                                        // A temp type left by an earlier placement holds that
+                                        // placement's symbol and values, so it is replaced.
+                                        document.Delete(tempFamilySymbol.Id);
                                     }
+                                    tempFamilySymbol = familySymbol.Duplicate(tempTypeName) as FamilySymbol;
 
                                     // Go trough all parameters to fill the type parameter values with the luminaire option value.
                                     var valuesPerParameterName = new Dictionary<string, string>();
@@ -393,8 +393,14 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 roomName = "no-room-found";
             }
 
-            // The group type name follows the pattern IVL_<roomName>_count-<n>.
+            // The group type name follows the pattern IVL_<roomName>_count-<n>. Group type names
+            // are unique, so a name in use gets " (1)", then " (2)", as the file names of FileWriter.
             var tag = $"IVL_{roomName}_count-{luminaireCount}";
+            var groupTypeNames = new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(x => x.Name).ToList();
+            for (var counter = 1; groupTypeNames.Contains(tag); counter++)
+            {
+                tag = $"IVL_{roomName}_count-{luminaireCount} ({counter})";
+            }
             return tag;
         }
     }
