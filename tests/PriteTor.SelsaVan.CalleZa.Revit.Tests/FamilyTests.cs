@@ -43,6 +43,24 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Tests
 
             Assert.False((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = Host.FamilyUrl("notes.txt") }));
             Assert.Contains("unkown file format", host.Printed("dialog").Last());
+
+            // A server that names the file in a Content-Disposition with a parameter after the name.
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using var server = new System.Net.HttpListener();
+            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            server.Start();
+            server.GetContextAsync().ContinueWith(context =>
+            {
+                var body = File.ReadAllBytes(Path.Combine(Host.Sample, "families", "SmokeDetector.rfa"));
+                context.Result.Response.AddHeader("Content-Disposition", $"attachment; filename=\"Served.rfa\"; size={body.Length}");
+                context.Result.Response.OutputStream.Write(body, 0, body.Length);
+                context.Result.Response.Close();
+            });
+            Assert.True((bool)host.Result("DownloadAndPlaceFamilyTask", new { Url = $"http://127.0.0.1:{port}/download?id=1" }));
+            Assert.Equal("Served : Standard", host.Printed("place").Last());
         }
 
         [Fact]

@@ -29,9 +29,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
 
 
             var path = await DownloadFileAsync(url);
-            var ext = Path.GetExtension(path);
+            var ext = Path.GetExtension(path).ToLowerInvariant();
             string rfaPath = null;
-            // Comparison is case-sensitive, so ".RFA" or ".ZIP" is treated as unknown.
+            // Compared in lower case, so ".RFA" and ".ZIP" are known too.
             if (ext == ".rfa")
             {
                 rfaPath = path;
@@ -61,12 +61,16 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
                     tx = new Transaction(doc);
                     tx.Start("Load CalleZa Family.");
                 }
-                // The result flag is unused; success is judged by existingFamily being set.
-                bool success = doc.LoadFamily(rfaPath, UIDocument.GetRevitUIFamilyLoadOptions(), out existingFamily);
-                if (tx != null)
+                try
                 {
-                    tx.Commit();
-                    tx.Dispose();
+                    // The result flag is unused; success is judged by existingFamily being set.
+                    bool success = doc.LoadFamily(rfaPath, UIDocument.GetRevitUIFamilyLoadOptions(), out existingFamily);
+                    tx?.Commit();
+                }
+                finally
+                {
+                    // Disposing rolls back a transaction that LoadFamily left uncommitted by throwing.
+                    tx?.Dispose();
                 }
             }
 
@@ -90,12 +94,12 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
 
                 var header = client.ResponseHeaders["Content-Disposition"] ?? string.Empty;
                 var filename = "";
-                // LastIndexOf picks the final "filename=", so for "filename=a.rfa" the name is
-                // a.rfa.
+                // LastIndexOf picks the final "filename=", and the value ends at the next ';', so for
+                // attachment; filename="a.rfa"; size=1 the name is a.rfa.
                 var index = header.LastIndexOf("filename=", StringComparison.OrdinalIgnoreCase);
                 if (index > -1)
                 {
-                    filename = header.Substring(index + "filename=".Length).Trim().Trim('"');
+                    filename = header.Substring(index + "filename=".Length).Split(';')[0].Trim().Trim('"');
                 }
 
                 if (string.IsNullOrWhiteSpace(filename))
