@@ -17,7 +17,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
     {
         private const double DEFAULT_MAINTENANCE_FACTOR = 0.9;
         private const double DEFAULT_UTILIZATION_FACTOR = 0.8;
-        private const double DEFAULT_TARGET_ILLUMINCANCE_LUX = 500.0;
+        private const double DEFAULT_TARGET_ILLUMINANCE_LUX = 500.0;
         private const string LIGHT_COMPUTER_ROOMS_DICTIONARY_STORAGE_KEY = "light_computer_rooms_dictionary";
         private const double FACTOR_FOOT_TO_METER = 0.3048;
         private const double DEFAULT_GRID_SIZE_MM = 600.0;
@@ -100,7 +100,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
             {
                 MaintenanceFactor = DEFAULT_MAINTENANCE_FACTOR,
                 UtilizationFactor = DEFAULT_UTILIZATION_FACTOR,
-                TargetIlluminanceLux = DEFAULT_TARGET_ILLUMINCANCE_LUX,
+                TargetIlluminanceLux = DEFAULT_TARGET_ILLUMINANCE_LUX,
                 IsUserDefinedGridCount = false,
                 IsUserDefinedGridSize = false,
                 UserDefinedGridSizeXmm = DEFAULT_GRID_SIZE_MM,

@@ -29,7 +29,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
         {
             // Runs through the task executor with the UIApplication it supplies; errors are shown
             // in a dialog and turned into false instead of escaping.
-            Func<Autodesk.Revit.UI.UIApplication, object> f = (uiApp) =>
+            Func<Autodesk.Revit.UI.UIApplication, object> executeFunc = (uiApp) =>
             {
                 try
                 {
@@ -63,7 +63,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 return true;
             };
             // Any result that is not a boxed true, including null, counts as failure.
-            return await taskExecutor.Execute(f) as bool? == true;
+            return await taskExecutor.Execute(executeFunc) as bool? == true;
         }
     }
 

@@ -31,7 +31,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
         {
             // All families load inside one transaction; a failing URL is recorded and skipped
             // without stopping the rest.
-            Func<Autodesk.Revit.UI.UIApplication, object> f = (uiApp) =>
+            Func<Autodesk.Revit.UI.UIApplication, object> executeFunc = (uiApp) =>
             {
                 // check for having any open documents
                 Autodesk.Revit.UI.UIDocument activeUIDocument = uiApp.ActiveUIDocument
@@ -90,7 +90,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 return true;
             };
 
-            return await taskExecutor.Execute(f) as bool? == true;
+            return await taskExecutor.Execute(executeFunc) as bool? == true;
         }
     }
 

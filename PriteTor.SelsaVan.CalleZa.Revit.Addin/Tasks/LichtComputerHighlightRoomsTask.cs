@@ -93,11 +93,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                             .WhereElementIsNotElementType().OfClass(typeof(SpatialElement))
                             .Where(x => uniqueIds.Contains(x.UniqueId));
 
-                        foreach (var roomParty in linkedDocRooms)
+                        foreach (var room in linkedDocRooms)
                         {
                             // ElementSet keeps each element once, so a room reached through two
                             // links is not added twice.
-                            selection.Insert(roomParty);
+                            selection.Insert(room);
                         }
                     }
 

@@ -21,13 +21,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 public Action<Exception> OnFailed { get; set; }
             }
 
-            private readonly IGlobalSettings globalStore;
+            private readonly IGlobalSettings globalSettings;
 
             private ConcurrentQueue<QueuedTask> queue = new();
 
-            public ExternalEventHandler(IGlobalSettings globalStore)
+            public ExternalEventHandler(IGlobalSettings globalSettings)
             {
-                this.globalStore = globalStore;
+                this.globalSettings = globalSettings;
             }
 
             public void Enqueue(Func<UIApplication, object> func, Action<object> onExecuted, Action<Exception> onFailed)
@@ -69,9 +69,9 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
 
         private ExternalEventHandler externalEventHandler;
 
-        public RevitTaskExecutor(IGlobalSettings globalStore)
+        public RevitTaskExecutor(IGlobalSettings globalSettings)
         {
-            this.externalEventHandler = new ExternalEventHandler(globalStore);
+            this.externalEventHandler = new ExternalEventHandler(globalSettings);
             // ExternalEvent.Create must run in a valid Revit API context, so this executor has to
             // be built there.
             externalEvent = ExternalEvent.Create(externalEventHandler);

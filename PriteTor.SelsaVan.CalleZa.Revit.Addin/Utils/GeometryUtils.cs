@@ -8,13 +8,13 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Utils
     internal static class GeometryUtils
     {
         /// <summary>
-        /// angle_R is in radians, counter-clockwise. With the default 4 digits, (1,0,0) at pi/2
+        /// angleRadians turns counter-clockwise. With the default 4 digits, (1,0,0) at pi/2
         /// gives (0,1,0) rather than (6.1E-17,1,0); pass null to keep full precision.
         /// </summary>
-        public static XYZ RotatePoint2D(XYZ point, double angle_R, int? digits = 4)
+        public static XYZ RotatePoint2D(XYZ point, double angleRadians, int? digits = 4)
         {
-            var sin = System.Math.Sin(angle_R);
-            var cos = System.Math.Cos(angle_R);
+            var sin = System.Math.Sin(angleRadians);
+            var cos = System.Math.Cos(angleRadians);
 
             var result = new XYZ()
             {

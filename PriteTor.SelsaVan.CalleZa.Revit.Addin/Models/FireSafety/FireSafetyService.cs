@@ -57,10 +57,10 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
         {
             // A single entry with the identity transform stands in for the root document when
             // linked documents are excluded.
-            IList<LinkedDocumentInformation> allLevelDatas;
+            IList<LinkedDocumentInformation> linkedDocuments;
             if (!includeLinkedDocuments)
             {
-                allLevelDatas =
+                linkedDocuments =
                      new List<LinkedDocumentInformation>()
                      {
                           new LinkedDocumentInformation(){Document = rootDocument, TransformToRoot = Transform.Identity },
@@ -68,7 +68,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             }
             else
             {
-                allLevelDatas =
+                linkedDocuments =
                      rootDocument
                      .GetLinkedDocuments(true, Transform.Identity);
             }
@@ -76,7 +76,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             // Shared across all documents so the level service can merge levels from every linked
             // model into one dictionary keyed by level UniqueId.
             var levelDataByIdDictionary = new Dictionary<string, LevelData>();
-            foreach (var linkedDocument in allLevelDatas)
+            foreach (var linkedDocument in linkedDocuments)
             {
                 levelService.GetAllLevelDataByRooms(ref levelDataByIdDictionary, linkedDocument.Document);
             }

@@ -13,7 +13,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
     {
         private readonly RevitTaskExecutor taskExecutor;
         private readonly FireSafetyService fireSafetyService;
-        private readonly IGlobalSettings globalStore;
+        private readonly IGlobalSettings globalSettings;
         private readonly IConstantsProvider constantsProvider;
 
         private bool exportToJson = false;
@@ -22,17 +22,17 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
         public GetLevelDataAndGeometriesTask(
             RevitTaskExecutor taskExecutor,
             FireSafetyService fireSafetyService,
-            IGlobalSettings globalStore,
+            IGlobalSettings globalSettings,
             IConstantsProvider constantsProvider)
         {
             this.taskExecutor = taskExecutor;
             this.fireSafetyService = fireSafetyService;
-            this.globalStore = globalStore;
+            this.globalSettings = globalSettings;
             this.constantsProvider = constantsProvider;
             // TryParse leaves the flag false when the stored setting is missing or not
             // "true"/"false".
-            bool.TryParse(this.globalStore.PromptExportLevelDataToJson, out exportToJson);
-            bool.TryParse(this.globalStore.PromptExportLevelDataToSvg, out exportToSvg);
+            bool.TryParse(this.globalSettings.PromptExportLevelDataToJson, out exportToJson);
+            bool.TryParse(this.globalSettings.PromptExportLevelDataToSvg, out exportToSvg);
         }
 
         public Type InputType => typeof(GetLevelDataAndGeometriesTaskData);

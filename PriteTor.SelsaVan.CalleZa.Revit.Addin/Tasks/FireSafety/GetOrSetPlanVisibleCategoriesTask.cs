@@ -42,14 +42,14 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
 
         private readonly RevitTaskExecutor taskExecutor;
         private readonly FireSafetyService fireSafetyService;
-        private readonly IGlobalSettings globalStore;
+        private readonly IGlobalSettings globalSettings;
         private readonly IConstantsProvider constantsProvider;
 
-        public GetOrSetPlanVisibleCategoriesTask(RevitTaskExecutor taskExecutor, FireSafetyService fireSafetyService, IGlobalSettings globalStore, IConstantsProvider constantsProvider)
+        public GetOrSetPlanVisibleCategoriesTask(RevitTaskExecutor taskExecutor, FireSafetyService fireSafetyService, IGlobalSettings globalSettings, IConstantsProvider constantsProvider)
         {
             this.taskExecutor = taskExecutor;
             this.fireSafetyService = fireSafetyService;
-            this.globalStore = globalStore;
+            this.globalSettings = globalSettings;
             this.constantsProvider = constantsProvider;
         }
 
@@ -63,7 +63,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
 
         private async Task<GetOrSetPlanVisibleCategoriesTaskResponse> ExecuteAsync(GetOrSetPlanVisibleCategoriesTaskData data)
         {
-            Func<Autodesk.Revit.UI.UIApplication, object> action = (uiApp) =>
+            Func<Autodesk.Revit.UI.UIApplication, object> func = (uiApp) =>
             {
                 try
                 {
@@ -88,11 +88,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
                     // plain read never wipes the saved choice.
                     if (selectedIds.Count > 0)
                     {
-                        globalStore.FireSafetyPlanIllustratedCategories = selectedIds;
+                        globalSettings.FireSafetyPlanIllustratedCategories = selectedIds;
                     }
                     // This is read back from the store rather than taken from selectedIds, so a
                     // read and a write give the same kind of response.
-                    var currentCatIds = globalStore.FireSafetyPlanIllustratedCategories;
+                    var currentCatIds = globalSettings.FireSafetyPlanIllustratedCategories;
 
                     
                     var response = new GetOrSetPlanVisibleCategoriesTaskResponsePayload();
@@ -134,7 +134,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
 
             // The lambda is handed to the task executor and the Revit API calls run inside it, not
             // on the awaiting thread.
-            var result = await taskExecutor.Execute(action) as GetOrSetPlanVisibleCategoriesTaskResponse;
+            var result = await taskExecutor.Execute(func) as GetOrSetPlanVisibleCategoriesTaskResponse;
             return result;
         }
     }

@@ -23,7 +23,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
         private readonly RevitTaskExecutor taskExecutor;
         private readonly IRevitFamilyDownloader familyDownloader;
         private readonly IConstantsProvider constantsProvider;
-        private readonly IGlobalSettings globalStore;
+        private readonly IGlobalSettings globalSettings;
         private readonly FileWriter fileWriter;
 
         private bool exportToJson = false;
@@ -32,16 +32,16 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
             RevitTaskExecutor taskExecutor,
             IRevitFamilyDownloader familyDownloader,
             IConstantsProvider constantsProvider,
-            IGlobalSettings globalStore,
+            IGlobalSettings globalSettings,
             FileWriter fileWriter)
         {
             METER_TO_FEET = constantsProvider.METER_TO_FEET;
             this.taskExecutor = taskExecutor;
             this.familyDownloader = familyDownloader;
             this.constantsProvider = constantsProvider;
-            this.globalStore = globalStore;
+            this.globalSettings = globalSettings;
             this.fileWriter = fileWriter;
-            bool.TryParse(this.globalStore.PromptExportLevelDataToJson, out exportToJson);
+            bool.TryParse(this.globalSettings.PromptExportLevelDataToJson, out exportToJson);
         }
 
         public Type InputType => typeof(PlaceDevicesTaskData);
