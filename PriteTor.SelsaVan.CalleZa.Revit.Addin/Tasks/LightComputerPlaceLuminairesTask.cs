@@ -351,11 +351,11 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 // double is stored as it was given.
                 switch (paramType)
                 {
-                    case (ParameterType)4:
-                        setValue = UnitUtils.ConvertToInternalUnits(setValue, (DisplayUnitType)2);
+                    case ParameterType.Length:
+                        setValue = UnitUtils.ConvertToInternalUnits(setValue, DisplayUnitType.DUT_MILLIMETERS);
                         break;
-                    case (ParameterType)134:
-                        setValue = UnitUtils.ConvertToInternalUnits(setValue, (DisplayUnitType)84);
+                    case ParameterType.ElectricalApparentPower:
+                        setValue = UnitUtils.ConvertToInternalUnits(setValue, DisplayUnitType.DUT_VOLT_AMPERES);
                         break;
                 }
 

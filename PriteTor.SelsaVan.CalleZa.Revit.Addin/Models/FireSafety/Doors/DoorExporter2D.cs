@@ -200,12 +200,12 @@ internal class DoorExporter2D
         // HingeOrientation must be set before this call; a null value throws here.
         var hingeDirection = Math.Atan2(door.HingeOrientation.Y, door.HingeOrientation.X);
         var rotationAngle = hingeDirection * -1;
-        doorLocation = GeometryUtils.RotatePoint2D(doorLocation, rotationAngle, 4);
-        doorCenterTransformed = GeometryUtils.RotatePoint2D(doorCenterTransformed, rotationAngle, 4);
+        doorLocation = GeometryUtils.RotatePoint2D(doorLocation, rotationAngle, constantsProvider.COORDS_ROUNDING_DIGITS);
+        doorCenterTransformed = GeometryUtils.RotatePoint2D(doorCenterTransformed, rotationAngle, constantsProvider.COORDS_ROUNDING_DIGITS);
         
         var leafOrientation = new Xyz();
         leafOrientation.Y = Math.Sign(doorCenterTransformed.Y - doorLocation.Y);
-        leafOrientation = GeometryUtils.RotatePoint2D(leafOrientation, rotationAngle * -1, 4);
+        leafOrientation = GeometryUtils.RotatePoint2D(leafOrientation, rotationAngle * -1, constantsProvider.COORDS_ROUNDING_DIGITS);
         door.LeafOrientation = leafOrientation;
         return true;
     }
