@@ -213,7 +213,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
                     TargetIlluminanceLux = viewmodel.TargetIlluminanceLux,
                     TargetLuminaireId = viewmodel.TargetLuminaireId,
                     UtilizationFactor = viewmodel.UtilizationFactor,
-                    TargetLuminaireOptionValues = (Dictionary<string, object>)viewmodel.TargetLuminaireOptionValues,
+                    TargetLuminaireOptionValues = viewmodel.TargetLuminaireOptionValues,
                     IsUserDefinedGridCount = viewmodel.IsUserDefinedGridCount,
                     UserDefinedGridSizeXmm = viewmodel.UserDefinedGridSizeXmm,
                     UserDefinedGridSizeYmm = viewmodel.UserDefinedGridSizeYmm,

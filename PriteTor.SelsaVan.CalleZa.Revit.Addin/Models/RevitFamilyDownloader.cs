@@ -63,8 +63,8 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
                 }
                 try
                 {
-                    // The result flag is unused; success is judged by existingFamily being set.
-                    bool success = doc.LoadFamily(rfaPath, UIDocument.GetRevitUIFamilyLoadOptions(), out existingFamily);
+                    // The result flag is not read; success is judged by existingFamily being set.
+                    doc.LoadFamily(rfaPath, UIDocument.GetRevitUIFamilyLoadOptions(), out existingFamily);
                     tx?.Commit();
                 }
                 finally

@@ -116,8 +116,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
             };
 
             // A failed run returns false, which this cast turns into null.
-            var result = await taskExecutor.Execute(executeFunc) as LichtComputerHighlightRoomsTaskResponse;
-            return result;
+            return await taskExecutor.Execute(executeFunc) as LichtComputerHighlightRoomsTaskResponse;
         }
     }
 

@@ -93,8 +93,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 }
             };
 
-            var result = await taskExecutor.Execute(executeFunc) as LightComputerGetDocumentRoomsTaskResponse;
-            return result;
+            return await taskExecutor.Execute(executeFunc) as LightComputerGetDocumentRoomsTaskResponse;
         }
     }
 

@@ -89,8 +89,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
             };
 
             // A failed run comes back as false, and this cast turns it into null.
-            var result = await taskExecutor.Execute(executeFunc) as LightComputerLoadedTaskResponse;
-            return result;
+            return await taskExecutor.Execute(executeFunc) as LightComputerLoadedTaskResponse;
         }
     }
 

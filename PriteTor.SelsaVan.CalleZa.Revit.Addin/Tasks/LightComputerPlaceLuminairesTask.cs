@@ -144,7 +144,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                                 if (hasTypeParameterInUrl)
                                 {
                                     var tempTypeName = TEMP_DUPLICATE_PREFIX + luminaireFamily.Name;
-                                    var tempFamilySymbol = this.GetFamilySymbolForName(luminaireFamily, tempTypeName) as FamilySymbol;
+                                    var tempFamilySymbol = this.GetFamilySymbolForName(luminaireFamily, tempTypeName);
                                     if (tempFamilySymbol is not null)
                                     {
                                         // A temp type left by an earlier placement holds that
@@ -180,8 +180,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                                                 // The value is read back after it is set, so the
                                                 // type name shows Revit's formatted value and not
                                                 // the raw option.
-                                                var value = parameter.AsValueString();
-                                                valuesPerParameterName.Add(type_parameterName, value);
+                                                valuesPerParameterName.Add(type_parameterName, parameter.AsValueString());
                                             }
                                         }
                                     }
@@ -201,7 +200,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                                     }
 
                                     // Use either the duplicated type with the correct name or use the modified temp family symbol.
-                                    var correctFamilySymbol = this.GetFamilySymbolForName(luminaireFamily, correctTypeName) as FamilySymbol;
+                                    var correctFamilySymbol = this.GetFamilySymbolForName(luminaireFamily, correctTypeName);
                                     // An existing type with the same name is reused and its values
                                     // are not set again.
                                     if (correctFamilySymbol is null)

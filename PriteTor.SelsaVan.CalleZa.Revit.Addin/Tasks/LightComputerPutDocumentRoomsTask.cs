@@ -109,8 +109,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 }
             };
 
-            var result = await taskExecutor.Execute(executeFunc) as LightComputerPutDocumentRoomsTaskResponse;
-            return result;
+            return await taskExecutor.Execute(executeFunc) as LightComputerPutDocumentRoomsTaskResponse;
         }
     }
 

@@ -116,8 +116,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                 }
             };
 
-            var result = await taskExecutor.Execute(executeFunc) as LightComputerResetDocumentRoomsTaskResponse;
-            return result;
+            return await taskExecutor.Execute(executeFunc) as LightComputerResetDocumentRoomsTaskResponse;
         }
     }
 

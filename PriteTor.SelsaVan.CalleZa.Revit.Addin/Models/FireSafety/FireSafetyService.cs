@@ -198,23 +198,19 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
         /// </summary>
         public Dictionary<string, Door> GetAllDoorByIdData()
         {
-            var result = state.DoorsById;
-            return result;
+            return state.DoorsById;
         }
         public Dictionary<string, Room> GetAllRoomByIdData()
         {
-            var result = state.RoomsById;
-            return result;
+            return state.RoomsById;
         }
         public Dictionary<string, CompartmentSm> GetAllCompartmentByIdData()
         {
-            var result = state.CompartmentById;
-            return result;
+            return state.CompartmentById;
         }
         public Dictionary<string, string> GetAllRevitFamilyByDeviceIdData()
         {
-            var result = state.RevitFamilyByDeviceId;
-            return result;
+            return state.RevitFamilyByDeviceId;
         }
         
         /// <summary>

@@ -108,9 +108,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             }
 
             this.CloseSvg();
-            var result = sb.ToString();
-
-            return result;
+            return sb.ToString();
         }
         private void ClearSvgData()
         {
@@ -171,7 +169,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
                        ($"<polyline points=\"{pointsString}\" " +
                        $"style=\"stroke:{formatedValues[0]};stroke-width:{formatedValues[1]};fill:{fill}\" " +
                        $"generated_by=\"{formatedValues[2]}\" ElementId=\"{formatedValues[3]}\"/>",
-                       z)); ;
+                       z));
 
             return this;
         }
@@ -197,8 +195,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety
             {
                 if (values[i] is double doubleValue)
                 {
-                    double roundedDoubleValue = Math.Round(doubleValue, valueDecimalsCount);
-                    values[i] = roundedDoubleValue;
+                    values[i] = Math.Round(doubleValue, valueDecimalsCount);
                 }
                 else if (values[i] is string stringValue)
                 {

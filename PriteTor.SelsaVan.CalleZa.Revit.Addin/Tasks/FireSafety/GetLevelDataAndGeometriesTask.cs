@@ -119,8 +119,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
 
             // A null result means the func failed and returned false; the error has already been
             // shown to the user.
-            var result = await taskExecutor.Execute(func) as GetLevelDataAndGeometriesTaskResponse;
-            return result;
+            return await taskExecutor.Execute(func) as GetLevelDataAndGeometriesTaskResponse;
         }
 
         internal class GetLevelDataAndGeometriesTaskData

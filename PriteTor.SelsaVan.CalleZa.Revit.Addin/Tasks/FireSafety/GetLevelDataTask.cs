@@ -69,8 +69,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
                 }
             };
 
-            var result = await taskExecutor.Execute(func) as GetLevelDataTaskResponse;
-            return result;
+            return await taskExecutor.Execute(func) as GetLevelDataTaskResponse;
         }
 
         class GetLevelDataTaskData

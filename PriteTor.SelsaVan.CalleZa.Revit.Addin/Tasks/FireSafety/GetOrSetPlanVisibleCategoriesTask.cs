@@ -134,8 +134,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
 
             // The lambda is handed to the task executor and the Revit API calls run inside it, not
             // on the awaiting thread.
-            var result = await taskExecutor.Execute(func) as GetOrSetPlanVisibleCategoriesTaskResponse;
-            return result;
+            return await taskExecutor.Execute(func) as GetOrSetPlanVisibleCategoriesTaskResponse;
         }
     }
 }

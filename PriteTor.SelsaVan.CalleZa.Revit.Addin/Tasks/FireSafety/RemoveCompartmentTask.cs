@@ -83,8 +83,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
                 }
             };
 
-            var result = await taskExecutor.Execute(func) as RemoveCompartmentTaskResponse;
-            return result;
+            return await taskExecutor.Execute(func) as RemoveCompartmentTaskResponse;
         }
 
         class RemoveCompartmentTaskData

@@ -84,8 +84,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks.FireSafety
                 }
             };
 
-            var result = await taskExecutor.Execute(func) as ResetLevelRoomsAndCompartmentsTaskResponse;
-            return result;
+            return await taskExecutor.Execute(func) as ResetLevelRoomsAndCompartmentsTaskResponse;
         }
 
         class ResetLevelRoomsAndCompartmentsTaskData

@@ -75,8 +75,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Compartments
 
         private Dictionary<string, Dictionary<string, CompartmentSm>> GetAllCompartmentByIdDictionariesByLevelId(Document document)
         {
-            var result = documentInfoStorage.Read<Dictionary<string, Dictionary<string, CompartmentSm>>>(document, FIRE_SAFETY_COMPARTMENT_DICTIONARY_STORAGE_KEY, new Dictionary<string, Dictionary<string, CompartmentSm>>());
-            return result;
+            return documentInfoStorage.Read<Dictionary<string, Dictionary<string, CompartmentSm>>>(document, FIRE_SAFETY_COMPARTMENT_DICTIONARY_STORAGE_KEY, new Dictionary<string, Dictionary<string, CompartmentSm>>());
         }
     }
 }

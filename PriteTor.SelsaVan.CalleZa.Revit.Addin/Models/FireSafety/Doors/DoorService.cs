@@ -67,8 +67,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models.FireSafety.Doors
         public Dictionary<string, DoorSm> GetStoredDoorData(Document rootDocument)
         {
             // When nothing is stored, this returns an empty dictionary instead of null.
-            var dictionary = documentInfoStorage.Read<Dictionary<string, DoorSm>>(rootDocument, FIRE_SAFETY_DOORS_DICTIONARY_STORAGE_KEY, new Dictionary<string, DoorSm>());
-            return dictionary;
+            return documentInfoStorage.Read<Dictionary<string, DoorSm>>(rootDocument, FIRE_SAFETY_DOORS_DICTIONARY_STORAGE_KEY, new Dictionary<string, DoorSm>());
         }
 
         public void MapStoredDataToDoor(Door door, DoorSm doorSm)

@@ -97,8 +97,7 @@ internal class RoomService
 
     public Dictionary<string, RoomSm> GetStoredRoomData(Document rootDocument)
     {
-        var storedRoomDataByUniqueIdState = documentInfoStorage.Read(rootDocument, FIRE_SAFETY_ROOMS_DICTIONARY_STORAGE_KEY, new Dictionary<string, RoomSm>());
-        return storedRoomDataByUniqueIdState;
+        return documentInfoStorage.Read(rootDocument, FIRE_SAFETY_ROOMS_DICTIONARY_STORAGE_KEY, new Dictionary<string, RoomSm>());
     }
     
     // # Helpers
@@ -132,9 +131,7 @@ internal class RoomService
             .Cast<SpatialElement>()
             .ToList();
         
-        var spatialElements = unfilteredSpatialElements.Where(x => x is { IsValidObject: true, Area: > 0} && x.Location != null && x.GetBoundarySegments(roomBoundaryOptions).Count > 0 ).ToList();
-        
-        return spatialElements;
+        return unfilteredSpatialElements.Where(x => x is { IsValidObject: true, Area: > 0} && x.Location != null && x.GetBoundarySegments(roomBoundaryOptions).Count > 0 ).ToList();
     }
 
     /// <summary>
@@ -235,8 +232,7 @@ internal class RoomService
         var boundingBoxXYZ = spatialElement.get_BoundingBox(null);
         var maxPoint = boundingBoxXYZ.Max;
         var minPoint = boundingBoxXYZ.Min;
-        var roomHeight = maxPoint.Z - minPoint.Z; // exact enough
-        return roomHeight;
+        return maxPoint.Z - minPoint.Z; // exact enough
     }
     #endregion
 }
