@@ -32,7 +32,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
         public TaskProgress CancelTask(string id)
         {
             var existing = taskProgressesById[id];
-            if (!(existing.Status == TaskProgressStatus.InProgress))
+            if (existing.Status != TaskProgressStatus.InProgress)
                 throw new Exception("Task is not started.");
 
             // A new object replaces the stored one instead of being changed in place, so
@@ -57,7 +57,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
         public TaskProgress CompleteTask(string id)
         {
             var existing = taskProgressesById[id];
-            if (!(existing.Status == TaskProgressStatus.InProgress))
+            if (existing.Status != TaskProgressStatus.InProgress)
                 throw new Exception("Task is not started.");
 
             var new_ = new TaskProgress()
@@ -101,7 +101,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
             var existing = taskProgressesById[id];
             // The only allowed transitions are Idle to InProgress, then InProgress to Finished or
             // Canceled, so a task cannot be started twice.
-            if (!(existing.Status == TaskProgressStatus.Idle))
+            if (existing.Status != TaskProgressStatus.Idle)
                 throw new Exception("Task is not idle.");
 
             var new_ = new TaskProgress()
@@ -126,7 +126,7 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Models
         public TaskProgress UpdateTaskProgress(string id, double progressPercentage)
         {
             var existing = taskProgressesById[id];
-            if (!(existing.Status == TaskProgressStatus.InProgress))
+            if (existing.Status != TaskProgressStatus.InProgress)
                 throw new Exception("Task is not started.");
 
             var new_ = new TaskProgress()

@@ -80,11 +80,10 @@ namespace PriteTor.SelsaVan.CalleZa.Revit.Addin.Tasks
                     // The selection starts empty, so an id list with no matches still reaches
                     // ShowElements with nothing to show.
                     ElementSet selection = new ElementSet();
-                    // Only the linked documents are searched, so rooms that live in the host
-                    // document itself never end up in the selection.
+                    // The host document comes first (includeThis), then every linked document.
                     var linkedDocs = document.GetLinkedDocuments(true, Transform.Identity);
 
-                    // Loop through linked documents and find rooms.
+                    // Loop through the host and linked documents and find rooms.
                     foreach (var linkedDoc in linkedDocs)
                     {
                         // Rooms are matched by UniqueId, because that string is what the web side
